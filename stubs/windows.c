@@ -168,7 +168,6 @@ intptr_t SetWinEventHook(uint32_t first, uint32_t last, intptr_t module, WinEven
   pthread_mutex_lock(&lock);
   *h = (Hook){next_hook++, first, last, process, GetCurrentThreadId(), proc, hooks};
   hooks = h;
-  queue_of(h->thread, 1);
   pthread_mutex_unlock(&lock);
   return h->handle;
 }
