@@ -141,9 +141,12 @@ internal sealed class PointerGuard : IDisposable {
   Win.Rect clip = new Win.Rect(area);
   bool applied = Win.ClipCursor(ref clip);
   // The foreground can change or Disarm can run between publishing and ClipCursor; in that case
-  // the clip just applied is undone so it cannot outlive the session.
+  // the session, if still current, is ended and the clip just applied is undone so it cannot
+  // outlive the session.
   if (closing || !ReferenceEquals(Current, state) ||
       !Owns(Win.GetForegroundWindow())) {
+   lock (gate) if (ReferenceEquals(Current, state))
+    Publish(new Session(state.Area, false));
    UnclipKnown(state);
    return false;
   }

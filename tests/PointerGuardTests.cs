@@ -62,6 +62,25 @@ public class PointerGuardTests : IDisposable {
  }
 
  [Fact]
+ public void ArmThatLosesFocusWhileClippingLeavesNoSession() {
+  bool found = false;
+  Thread flipper = new Thread(() => {
+   for (int i = 0; i < 100000 && !found; i++) {
+    Desktop.Focus(other);
+    Desktop.Focus(game);
+   }
+  });
+  flipper.Start();
+  while (flipper.IsAlive && !found) {
+   guard.Disarm();
+   guard.PreparePlay();
+   found = !guard.Arm(area) && guard.Active;
+  }
+  flipper.Join();
+  Assert.False(found);
+ }
+
+ [Fact]
  public void FocusMovingToTheViewerKeepsTheClip() {
   Assert.True(guard.Arm(area));
   Desktop.Focus(viewer);
