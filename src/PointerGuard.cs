@@ -16,7 +16,7 @@ internal sealed class PointerGuard : IDisposable {
  readonly uint sourcePid, hostPid;
  readonly InputJournal journal;
  readonly Action notify;
- readonly Win.ForegroundProc callback;
+ readonly Win.WinEventProc callback;
  readonly object gate = new object();
  readonly ManualResetEvent ready = new ManualResetEvent(false);
  volatile bool closing, faulted;
