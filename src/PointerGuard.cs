@@ -9,7 +9,7 @@ using System.Threading;
 /// records held buttons for the caller to collect.
 /// </summary>
 internal sealed class PointerGuard : IDisposable {
- const uint MessageId = 0x8001;
+ const uint EventObjectDestroy = 0x8001;
 
  readonly Thread thread;
  readonly IntPtr source, host;
@@ -195,7 +195,7 @@ internal sealed class PointerGuard : IDisposable {
     if (eventId == Win.EventSystemForeground && notify != null) notify();
     return;
    }
-   if (eventId == MessageId) {
+   if (eventId == EventObjectDestroy) {
     if (objectId != 0 || childId != 0 || (window != source &&
         window != host)) return;
    }
@@ -239,7 +239,7 @@ internal sealed class PointerGuard : IDisposable {
 
  void Run() {
   IntPtr fore = IntPtr.Zero, min = IntPtr.Zero;
-  IntPtr processTarget = IntPtr.Zero, gameTarget = IntPtr.Zero;
+  IntPtr gameDestroy = IntPtr.Zero, viewerDestroy = IntPtr.Zero;
   try {
    threadId = GetCurrentThreadId();
    NativeMessage message;
@@ -252,15 +252,15 @@ internal sealed class PointerGuard : IDisposable {
     Win.EventSystemMinimizeStart, IntPtr.Zero, callback, 0, 0, 0);
    // The event is hooked per process id; with a shared process a second hook would report each
    // event twice.
-   processTarget = Win.SetWinEventHook(MessageId, MessageId,
-    IntPtr.Zero, callback, sourcePid, 0, 0);
+   gameDestroy = Win.SetWinEventHook(EventObjectDestroy,
+    EventObjectDestroy, IntPtr.Zero, callback, sourcePid, 0, 0);
    if (hostPid != sourcePid) {
-    gameTarget = Win.SetWinEventHook(MessageId, MessageId,
-     IntPtr.Zero, callback, hostPid, 0, 0);
+    viewerDestroy = Win.SetWinEventHook(EventObjectDestroy,
+     EventObjectDestroy, IntPtr.Zero, callback, hostPid, 0, 0);
    }
    if (fore == IntPtr.Zero || min == IntPtr.Zero ||
-       processTarget == IntPtr.Zero ||
-       (hostPid != sourcePid && gameTarget == IntPtr.Zero))
+       gameDestroy == IntPtr.Zero ||
+       (hostPid != sourcePid && viewerDestroy == IntPtr.Zero))
     throw new InvalidOperationException(
      "WinEvent registration failed.");
    ready.Set();
@@ -283,9 +283,9 @@ internal sealed class PointerGuard : IDisposable {
   } finally {
    if (fore != IntPtr.Zero) Win.UnhookWinEvent(fore);
    if (min != IntPtr.Zero) Win.UnhookWinEvent(min);
-   if (processTarget != IntPtr.Zero)
-    Win.UnhookWinEvent(processTarget);
-   if (gameTarget != IntPtr.Zero) Win.UnhookWinEvent(gameTarget);
+   if (gameDestroy != IntPtr.Zero)
+    Win.UnhookWinEvent(gameDestroy);
+   if (viewerDestroy != IntPtr.Zero) Win.UnhookWinEvent(viewerDestroy);
    ready.Set();
   }
  }
