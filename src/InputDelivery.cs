@@ -17,7 +17,7 @@ internal sealed class InputDelivery {
 
  readonly IntPtr target;
  readonly uint targetPid;
- readonly System.Func<bool> validateTarget;
+ readonly Func<bool> validateTarget;
  readonly Sender post;
  readonly Sender notify;
  /// <summary>
@@ -40,7 +40,7 @@ internal sealed class InputDelivery {
  internal InputDelivery(IntPtr window) : this(window,
   Win.PostMessage, SendNotifyMessage, BoundedStartup) { }
 
- internal InputDelivery(IntPtr window, System.Func<bool> validator)
+ internal InputDelivery(IntPtr window, Func<bool> validator)
   : this(window) { validateTarget = validator; }
 
  internal string LastPath = "none";
